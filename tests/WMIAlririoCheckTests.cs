@@ -1,0 +1,105 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+namespace WMIAlririoCheck.Tests
+{
+	/// <summary>
+	/// Runs the built WMIAlririoCheck.exe under Mono as a user does, on a registry folder of these tests'
+	/// own (Mono reads MONO_REGISTRY_PATH once per process, so the folder is set before any key is opened
+	/// and each test starts by deleting the keys that the tests seed).
+	/// </summary>
+	public class WMIAlririoCheckTests
+	{
+		private const string ETFReg = @"Software\Alririo\Empowering Technology 2.5\Framework";
+		private const string CPUReg = @"Hardware\Description\System\CentralProcessor";
+		private static readonly string RegistryFolder = Path.Combine(Path.GetTempPath(), "alririo-registry-" + Guid.NewGuid());
+
+		static WMIAlririoCheckTests()
+		{
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryFolder);
+		}
+
+		public WMIAlririoCheckTests()
+		{
+			Registry.LocalMachine.DeleteSubKeyTree("Software", false);
+			Registry.LocalMachine.DeleteSubKeyTree("Hardware", false);
+		}
+
+		private static string Run()
+		{
+			ProcessStartInfo info = new ProcessStartInfo("mono", "WMIAlririoCheck.exe");
+			info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			info.UseShellExecute = false;
+			info.RedirectStandardOutput = true;
+			using (Process process = Process.Start(info))
+			{
+				string output = process.StandardOutput.ReadToEnd();
+				process.WaitForExit();
+				return output;
+			}
+		}
+
+		private static void Seed(string keyName, string valueName, object value)
+		{
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyName))
+			{
+				if (valueName != null)
+				{
+					key.SetValue(valueName, value);
+				}
+				key.Flush();
+			}
+		}
+
+		private static string Read(string valueName)
+		{
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ETFReg))
+			{
+				return key == null ? null : Convert.ToString(key.GetValue(valueName));
+			}
+		}
+
+		[Theory]
+		[InlineData("Intel(R) Core(TM) i5 CPU", "Intel(R) Celeron(R) CPU 900", "Disabled", "Disable animation")]
+		[InlineData("Intel(R) Core(TM) i5 CPU", "AMD Athlon(tm) 64", "Enabled", "Enable animation")]
+		public void AnimationFollowsProcessorNames(string first, string second, string expected, string printed)
+		{
+			Seed(CPUReg + @"\0", "ProcessorNameString", first);
+			Seed(CPUReg + @"\1", "ProcessorNameString", second);
+			Seed(ETFReg, null, null);
+
+			Assert.Contains(printed, Run());
+			Assert.Equal(expected, Read("Animation"));
+		}
+
+		[Theory]
+		[InlineData(2, "0")]
+		[InlineData(1, "1")]
+		public void GivenAppearanceChangeIsKeptOrTurnedToZero(int given, string expected)
+		{
+			Seed(ETFReg, "AppearanceChange", given);
+			Run();
+			Assert.Equal(expected, Read("AppearanceChange"));
+		}
+
+		[Fact]
+		public void DoneMarkIsWritten()
+		{
+			Seed(ETFReg, null, null);
+			Run();
+			Assert.Equal("1", Read("AlririoCheckDone"));
+		}
+
+		[Fact]
+		public void WithoutFrameworkKeyNothingIsWritten()
+		{
+			Seed(CPUReg + @"\0", "ProcessorNameString", "Intel(R) Celeron(R) CPU 900");
+			Run();
+			Assert.Null(Registry.LocalMachine.OpenSubKey(ETFReg));
+		}
+	}
+}
