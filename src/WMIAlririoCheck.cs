@@ -151,11 +151,9 @@ namespace WMIAlririoCheck
 					{
 						foreach (ManagementObject wmiObject in wmiSearcher.Get()) 
 						{
-							// The check is on Model, but Name is what is read; if Model is set and
-							// Name is null, this throws and the whole method is abandoned.
 							if(bAca && wmiObject["Model"] != null)
 							{
-								szName = wmiObject["Name"].ToString().ToLower();
+								szName = wmiObject["Model"].ToString().ToLower();
 								Console.WriteLine("Query model name from Win32_ComputerSystem={0}", szName);
 								if(nbSelected)
 								{

@@ -9,13 +9,14 @@ namespace WMIAlririoCheck.Tests
 	/// <summary>
 	/// Runs the built WMIAlririoCheck.exe under Mono as a user does, on a registry folder of these tests'
 	/// own (Mono reads MONO_REGISTRY_PATH once per process, so the folder is set before any key is opened
-	/// and each test starts by deleting the keys that the tests seed).
+	/// and each test starts by deleting the keys that the tests seed), with DMI_PATH at a folder of the test's own.
 	/// </summary>
 	public class WMIAlririoCheckTests
 	{
 		private const string ETFReg = @"Software\Alririo\Empowering Technology 2.5\Framework";
 		private const string CPUReg = @"Hardware\Description\System\CentralProcessor";
 		private static readonly string RegistryFolder = Path.Combine(Path.GetTempPath(), "alririo-registry-" + Guid.NewGuid());
+		private readonly string dmiFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alririo-dmi-" + Guid.NewGuid())).FullName;
 
 		static WMIAlririoCheckTests()
 		{
@@ -28,11 +29,12 @@ namespace WMIAlririoCheck.Tests
 			Registry.LocalMachine.DeleteSubKeyTree("Hardware", false);
 		}
 
-		private static string Run()
+		private string Run()
 		{
 			ProcessStartInfo info = new ProcessStartInfo("mono", "WMIAlririoCheck.exe");
 			info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
 			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			info.EnvironmentVariables["DMI_PATH"] = dmiFolder;
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;
 			using (Process process = Process.Start(info))
@@ -100,6 +102,26 @@ namespace WMIAlririoCheck.Tests
 			Seed(CPUReg + @"\0", "ProcessorNameString", "Intel(R) Celeron(R) CPU 900");
 			Run();
 			Assert.Null(Registry.LocalMachine.OpenSubKey(ETFReg));
+		}
+
+		[Theory]
+		[InlineData(null, "Aspire 5920", "Alririo", "1", "1")]
+		[InlineData(null, "TravelMate 8000", "The Alririo Corp.", "0", "1")]
+		[InlineData("1", "Veriton M480", "Other Inc.", "0", "0")]
+		[InlineData("1", "Power S285", "Other Inc.", "1", "0")]
+		[InlineData("1", null, null, "0", "0")]
+		public void AppearanceChangeAndAlririoFollowModelAndVendor(string machineType, string product, string vendor, string appearanceChange, string alririo)
+		{
+			Seed(ETFReg, machineType == null ? null : "MachineType", machineType);
+			if (product != null)
+			{
+				File.WriteAllText(Path.Combine(dmiFolder, "product_name"), product + "\n");
+				File.WriteAllText(Path.Combine(dmiFolder, "sys_vendor"), vendor + "\n");
+			}
+
+			Run();
+			Assert.Equal(appearanceChange, Read("AppearanceChange"));
+			Assert.Equal(alririo, Read("Alririo"));
 		}
 	}
 }
