@@ -305,7 +305,7 @@ namespace WMIAlririoCheck
 								{
 									Process tEtfKj = new Process();
 									tEtfKj.StartInfo.WorkingDirectory = objValue.ToString();
-									tEtfKj.StartInfo.FileName = "SysMonitor.exe";
+									tEtfKj.StartInfo.FileName = szMonitorFolder;
 									tEtfKj.Start();
 								}
 								catch 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -122,6 +123,28 @@ namespace WMIAlririoCheck.Tests
 			Run();
 			Assert.Equal(appearanceChange, Read("AppearanceChange"));
 			Assert.Equal(alririo, Read("Alririo"));
+		}
+
+		[Theory]
+		[InlineData("1", true)]
+		[InlineData(null, false)]
+		public void MonitorIsStartedOnDesktopOnly(string machineType, bool started)
+		{
+			string baseFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alririo-base-" + Guid.NewGuid())).FullName;
+			string monitor = Path.Combine(baseFolder, "SysMonitor.exe");
+			File.WriteAllText(monitor, "#!/bin/sh\npwd > started.txt\n");
+			Process.Start("chmod", "+x \"" + monitor + "\"").WaitForExit();
+			Seed(ETFReg, "BaseFolder", baseFolder);
+			Seed(ETFReg, machineType == null ? null : "MachineType", machineType);
+
+			Run();
+			string startedFile = Path.Combine(baseFolder, "started.txt");
+			for (int i = 0; i < 50 && !File.Exists(startedFile); i++)
+			{
+				Thread.Sleep(100);
+			}
+			Assert.Equal(started, File.Exists(startedFile));
+			Assert.Equal("1", Read("AlririoCheckDone"));
 		}
 	}
 }
