@@ -1,10 +1,10 @@
 /* Stand-in for user32.dll's FindWindow, which Mono does not have: built into libuser32.dll.so beside
    WMIAlririoCheck.exe, which Mono loads for "user32.dll". It looks for a top-level X11 window whose title
-   is the given name (an empty class name matches any window); 0 when there is none or no display. */
+   is the given name; the class name is not checked (the program passes an empty one, which matches any
+   window). It returns 0 when there is none or no display. */
 #include <stdint.h>
 #include <string.h>
 #include <X11/Xlib.h>
-#include <X11/Xutil.h>
 
 intptr_t FindWindow(const char *className, const char *windowName)
 {
@@ -19,18 +19,11 @@ intptr_t FindWindow(const char *className, const char *windowName)
 		for (i = 0; i < count && found == 0; i++)
 		{
 			char *name = NULL;
-			XClassHint hint = { NULL, NULL };
-			int classMatches = className == NULL || className[0] == '\0'
-				|| (XGetClassHint(display, children[i], &hint) && strcmp(hint.res_class, className) == 0);
 
-			if (classMatches && XFetchName(display, children[i], &name) && strcmp(name, windowName) == 0)
+			if (XFetchName(display, children[i], &name) && strcmp(name, windowName) == 0)
 				found = children[i];
 			if (name != NULL)
 				XFree(name);
-			if (hint.res_name != NULL)
-				XFree(hint.res_name);
-			if (hint.res_class != NULL)
-				XFree(hint.res_class);
 		}
 		if (children != NULL)
 			XFree(children);
