@@ -22,7 +22,7 @@ namespace System.Management
 
 		internal ManagementObject(Dictionary<string, object> properties)
 		{
-			this.properties = new Dictionary<string, object>(properties, StringComparer.OrdinalIgnoreCase);
+			this.properties = properties;
 		}
 
 		public object this[string propertyName]
