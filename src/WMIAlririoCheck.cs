@@ -67,8 +67,8 @@ namespace WMIAlririoCheck
 								{
 									Console.WriteLine(string.Format("Stop animation"));
 									stopAnimation = true;
-									// Breaking here skips the Close of this subkey and leaves the
-									// loop at the first match.
+									// The first match closes this subkey and leaves the loop.
+									cpuRegKey.Close();
 									break;
 								}
 							}
@@ -299,7 +299,7 @@ namespace WMIAlririoCheck
 						if (File.Exists(szMonitorFolder))
 						{
 							// Run SysMonitor.exe if the window doesn't exist.
-							if (FindWindow("", "Monitor") == IntPtr.Zero)
+							if (FindWindow(null, "Monitor") == IntPtr.Zero)
 							{
 								try 
 								{
@@ -307,6 +307,7 @@ namespace WMIAlririoCheck
 									tEtfKj.StartInfo.WorkingDirectory = objValue.ToString();
 									tEtfKj.StartInfo.FileName = szMonitorFolder;
 									tEtfKj.Start();
+									tEtfKj.Dispose();
 								}
 								catch 
 								{
@@ -315,6 +316,8 @@ namespace WMIAlririoCheck
 						}
 					}
 				}
+
+				regKey.Close();
 			}
 		}
 

@@ -1,7 +1,7 @@
 /* Stand-in for user32.dll's FindWindow, which Mono does not have: built into libuser32.dll.so beside
    WMIAlririoCheck.exe, which Mono loads for "user32.dll". It looks for a top-level X11 window whose title
-   is the given name; the class name is not checked (the program passes an empty one, which matches any
-   window). It returns 0 when there is none or no display. */
+   is the given name; the class name is not checked (the program passes none, which matches any window).
+   It returns 0 when there is none or no display. */
 #include <stdint.h>
 #include <string.h>
 #include <X11/Xlib.h>
