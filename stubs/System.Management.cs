@@ -56,7 +56,7 @@ namespace System.Management
 			if (className.Equals("Win32_ComputerSystem", StringComparison.OrdinalIgnoreCase))
 			{
 				return new[] { new ManagementObject(new Dictionary<string, object> {
-					{ "Name", Environment.MachineName }, { "Manufacturer", vendor }, { "Model", product } }) };
+					{ "Manufacturer", vendor }, { "Model", product } }) };
 			}
 			if (className.Equals("Win32_ComputerSystemProduct", StringComparison.OrdinalIgnoreCase))
 			{
