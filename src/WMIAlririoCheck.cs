@@ -21,8 +21,8 @@ namespace WMIAlririoCheck
         private static readonly string ETFReg = @"Software\Alririo\Empowering Technology 2.5\Framework";
         private static readonly string CPUReg = @"Hardware\Description\System\CentralProcessor";
         private static readonly string filter = "celeron";
-        private static readonly string wmiCSPQuery = "Win32_ComputerSystemProduct";
-        private static readonly string wmiCSQuery = "Win32_ComputerSystem";
+        private static readonly string wmiCSPClass = "Win32_ComputerSystemProduct";
+        private static readonly string wmiCSClass = "Win32_ComputerSystem";
 		private static bool stopAnimation = false;
 		private static bool nbSelected = true;
 
@@ -145,8 +145,8 @@ namespace WMIAlririoCheck
 						}
 					}
 
-					WqlObjectQuery q1 = new WqlObjectQuery("Select * from " + wmiCSQuery);
-					ManagementObjectSearcher wmiSearcher = new ManagementObjectSearcher(q1);
+					WqlObjectQuery wmiQuery = new WqlObjectQuery("Select * from " + wmiCSClass);
+					ManagementObjectSearcher wmiSearcher = new ManagementObjectSearcher(wmiQuery);
 					if(wmiSearcher != null)
 					{
 						foreach (ManagementObject wmiObject in wmiSearcher.Get()) 
@@ -198,9 +198,9 @@ namespace WMIAlririoCheck
 					{
 						// Reuses the same searcher with a new query string; it is disposed only at
 						// the end of the method.
-						q1.QueryString = "Select * from " + wmiCSPQuery;
+						wmiQuery.QueryString = "Select * from " + wmiCSPClass;
 
-						wmiSearcher.Query = q1;
+						wmiSearcher.Query = wmiQuery;
 						if(wmiSearcher != null)
 						{
 							foreach (ManagementObject wmiObject in wmiSearcher.Get()) 
@@ -295,19 +295,19 @@ namespace WMIAlririoCheck
 					if (objValue != null)
 					{
 						// For example, a BaseFolder of C:\ETF gives C:\ETF\SysMonitor.exe.
-						string szMonitorFolder = string.Format(@"{0}\{1}", objValue.ToString(), "SysMonitor.exe");
-						if (File.Exists(szMonitorFolder))
+						string szMonitorPath = string.Format(@"{0}\{1}", objValue.ToString(), "SysMonitor.exe");
+						if (File.Exists(szMonitorPath))
 						{
 							// Run SysMonitor.exe if the window doesn't exist.
 							if (FindWindow(null, "Monitor") == IntPtr.Zero)
 							{
 								try 
 								{
-									Process tEtfKj = new Process();
-									tEtfKj.StartInfo.WorkingDirectory = objValue.ToString();
-									tEtfKj.StartInfo.FileName = szMonitorFolder;
-									tEtfKj.Start();
-									tEtfKj.Dispose();
+									Process monitorProcess = new Process();
+									monitorProcess.StartInfo.WorkingDirectory = objValue.ToString();
+									monitorProcess.StartInfo.FileName = szMonitorPath;
+									monitorProcess.Start();
+									monitorProcess.Dispose();
 								}
 								catch 
 								{
