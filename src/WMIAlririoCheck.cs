@@ -47,9 +47,7 @@ namespace WMIAlririoCheck
 
 				if(regKey != null)
 				{
-					string [] saSubKeyNames = regKey.GetSubKeyNames();
-
-					foreach(string subKeyName in saSubKeyNames)
+					foreach(string subKeyName in regKey.GetSubKeyNames())
 					{
 						RegistryKey cpuRegKey = regKey.OpenSubKey(subKeyName, false);
 
@@ -65,7 +63,7 @@ namespace WMIAlririoCheck
 								// contains "celeron" disables animation.
 								if(objValue.ToString().ToLower().IndexOf(filter) > -1)
 								{
-									Console.WriteLine(string.Format("Stop animation"));
+									Console.WriteLine("Stop animation");
 									stopAnimation = true;
 									// The first match closes this subkey and leaves the loop.
 									cpuRegKey.Close();
@@ -98,12 +96,12 @@ namespace WMIAlririoCheck
 					if (stopAnimation)
 					{
 						regKey.SetValue("Animation", "Disabled");
-						Console.WriteLine(string.Format("Disable animation"));
+						Console.WriteLine("Disable animation");
 					}
 					else
 					{
 						regKey.SetValue("Animation", "Enabled");
-						Console.WriteLine(string.Format("Enable animation"));
+						Console.WriteLine("Enable animation");
 					}
 
 					object objValue = null;
@@ -194,7 +192,7 @@ namespace WMIAlririoCheck
 						}
 					}
 
-					if((bAca ||	bVen))
+					if(bAca || bVen)
 					{
 						// Reuses the same searcher with a new query string; it is disposed only at
 						// the end of the method.
